@@ -458,7 +458,7 @@ namespace FDA
 					cursor=0;
 
 					//second loop
-					while(cursor+2048<=endOffset+2048)
+					while(cursor+2048<=endOffset+1)
 					{
 						buf=binReader.ReadBytes(2048);
 						binWriter.Write(buf);
@@ -492,7 +492,7 @@ namespace FDA
 					cursor=0;
 				
 					//loop
-					while(cursor+2048<=endOffset+2048)
+					while(cursor+2048<=endOffset+1)
 					{
 						buf=binReader.ReadBytes(2048);
 						binWriter.Write(buf);

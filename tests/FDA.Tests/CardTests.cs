@@ -23,6 +23,9 @@ namespace FDA.Tests
         // Under Mono a Sagem card is looked for at the path root, so it is made in "/".
         private readonly string sagemCard = Path.Combine(Path.GetPathRoot(Path.GetTempPath()), "FdaTest" + Guid.NewGuid().ToString("N"));
         private readonly List<string> events = new List<string>();
+        private static readonly byte[] Raw = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        // The six spaces that TeledyneCard adds after the rebuilt data.
+        private static readonly byte[] Fill = Encoding.ASCII.GetBytes("      ");
 
         public CardTests()
         {
@@ -64,13 +67,24 @@ namespace FDA.Tests
         }
 
         [Fact]
-        public void TeledyneCardWithDataReportsTailNumber()
+        public void TeledyneCardWithDataReportsTailNumberAndRebuildsRawData()
         {
-            string card = TeledyneCardFolder(Locat('R', 0, 200, 0, 0, 10, 0), "0123456789..........N123UP..........................");
+            string message = "0123456789..........N123UP..........................";
+            string card = TeledyneCardFolder(Locat('R', 0, 200, 0, 0, 10, 0), message);
+            MakeLabelFolders("GW");
+            TeledyneCard teledyne = Watch(new TeledyneCard(dataDir));
 
-            Watch(new TeledyneCard(dataDir)).ProcessCard(card, "tester", "FOQA Office", "GW", "WS", "01", "support@localhost");
+            teledyne.ProcessCard(card, "tester", "FOQA Office", "GW", "WS", "01", "support@localhost");
 
             Assert.Contains("TailInfo N123UP", events);
+            Assert.Equal(Raw.Take(201).Concat(Fill), File.ReadAllBytes(teledyne.WorkingDirectory + @"\RAW.DAT"));
+
+            // Data that wraps: from the begin marker to the end of RAW.DAT, then up to the end marker.
+            card = TeledyneCardFolder(Locat('R', 200, 50, 0, 0, 10, 0), message);
+            MakeLabelFolders("GX");
+            teledyne = Watch(new TeledyneCard(dataDir));
+            teledyne.ProcessCard(card, "tester", "FOQA Office", "GX", "WS", "01", "support@localhost");
+            Assert.Equal(Raw.Skip(200).Concat(Raw.Take(51)).Concat(Fill), File.ReadAllBytes(teledyne.WorkingDirectory + @"\RAW.DAT"));
         }
 
         [Fact]
@@ -192,13 +206,23 @@ namespace FDA.Tests
             return card;
         }
 
+        // Under Mono the volume label is the mount point's path, so TeledyneCard copies the .CRD
+        // file into a folder named as the working folder with a backslash added; these are made
+        // for the next seconds. The run then stops at the upper-case EOFLOCAT.QAR, after RAW.DAT
+        // is rebuilt.
+        private void MakeLabelFolders(string gateway)
+        {
+            for (int second = 0; second < 10; second++)
+                Directory.CreateDirectory(dataDir + @"\N123UP_____" + DateTime.Now.AddSeconds(second).ToString("yyyyMMdd_HHmmss") + "_M_" + gateway + @"01\");
+        }
+
         private string TeledyneCardFolder(byte[] locat, string message)
         {
             string card = Path.Combine(temp, "card" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(card);
             File.WriteAllBytes(card + "EOFLOCAT.QAR", locat);
             File.WriteAllBytes(card + "EOFLOCAT.QA2", locat);
-            File.WriteAllBytes(card + "RAW.DAT", new byte[256]);
+            File.WriteAllBytes(card + "RAW.DAT", Raw);
             File.WriteAllText(card + "MESSAGE.DAT", message);
             return card;
         }
