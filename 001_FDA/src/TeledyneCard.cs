@@ -246,7 +246,9 @@ namespace FDA
 			try
 			{
 				int index;
-				string locatfile = driveInfo+"EOFLOCAT.QAR";
+				// CheckTeledyne has found at least one of the two checksums valid: a corrupt QAR
+				// gives way to its QA2 copy.
+				string locatfile = driveInfo + (VerifyChecksum(driveInfo+"EOFLOCAT.QAR") ? "EOFLOCAT.QAR" : "EOFLOCAT.QA2");
 				BinaryReader binReader=new BinaryReader(new FileStream(locatfile,FileMode.Open),Encoding.Default);	//Create the reader instance
 				//for all 16 records of the marker information file
 				for(index=1;index<=16;index++)
@@ -674,9 +676,9 @@ namespace FDA
 			if(SetResetStatus!=null) SetResetStatus(10);
 			try
 			{
-				//Read the current  EOFLOCAT.QAR
+				//Read the current  EOFLOCAT.QAR, or its QA2 copy when the QAR checksum is corrupt
 				string locatfile = driveName+"EOFLOCAT.QAR";
-				BinaryReader binReader=new BinaryReader(new FileStream(locatfile,FileMode.Open),Encoding.Default);
+				BinaryReader binReader=new BinaryReader(new FileStream(VerifyChecksum(locatfile) ? locatfile : driveName+"EOFLOCAT.QA2",FileMode.Open),Encoding.Default);
 
 				//now read the MarkerRecords one by one
 				for(i=1;i<=16;i++)

@@ -99,7 +99,10 @@ namespace FDA.Tests
         [Fact]
         public void BlankTeledyneCardIsResetToAValidCard()
         {
-            string card = TeledyneCardFolder(Locat('R', 64, 64, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10), "");
+            // The QAR copy is corrupt, so the markers and titles come from the QA2 copy.
+            byte[] corrupt = Locat('X', 0, 200);
+            corrupt[508]++;
+            string card = TeledyneCardFolder(corrupt, "", Locat('R', 64, 64, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10));
             TeledyneCard teledyne = Watch(new TeledyneCard(dataDir));
 
             Assert.True(teledyne.ProcessCard(card, "tester", "FOQA Office", "GW", "WS", "01", "support@localhost"));
@@ -107,6 +110,7 @@ namespace FDA.Tests
             Assert.True(teledyne.ResetCard(card));
 
             byte[] qar = File.ReadAllBytes(card + "EOFLOCAT.QAR");
+            Assert.Equal((byte)'R', qar[0]);
             for (int offset = 24; offset < 5 * 32; offset += 32)
                 Assert.Equal(0L, BitConverter.ToInt64(qar, offset));
             Assert.Equal(qar, File.ReadAllBytes(card + "EOFLOCAT.QA2"));
@@ -216,12 +220,12 @@ namespace FDA.Tests
                 Directory.CreateDirectory(dataDir + @"\N123UP_____" + DateTime.Now.AddSeconds(second).ToString("yyyyMMdd_HHmmss") + "_M_" + gateway + @"01\");
         }
 
-        private string TeledyneCardFolder(byte[] locat, string message)
+        private string TeledyneCardFolder(byte[] locat, string message, byte[] qa2 = null)
         {
             string card = Path.Combine(temp, "card" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(card);
             File.WriteAllBytes(card + "EOFLOCAT.QAR", locat);
-            File.WriteAllBytes(card + "EOFLOCAT.QA2", locat);
+            File.WriteAllBytes(card + "EOFLOCAT.QA2", qa2 ?? locat);
             File.WriteAllBytes(card + "RAW.DAT", Raw);
             File.WriteAllText(card + "MESSAGE.DAT", message);
             return card;
