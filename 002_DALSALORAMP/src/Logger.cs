@@ -108,6 +108,11 @@ namespace DALSALOR.AMP {
                     return false;
                 }
 
+                if (wp == 0) {
+                    errorMessage = "Word Wrap position can not be 0";
+                    return false;
+                }
+
                 StreamWriter dataLog;
                 if (!File.Exists(fileName)) {
                     // Create a file to write to.
@@ -293,6 +298,11 @@ namespace DALSALOR.AMP {
 
                 if (!Directory.Exists(Path.GetDirectoryName(fileName))) {
                     errorMessage = "Directory Location Does not exist";
+                    return false;
+                }
+
+                if (wp == 0) {
+                    errorMessage = "Word Wrap position can not be 0";
                     return false;
                 }
 
@@ -619,9 +629,9 @@ namespace DALSALOR.AMP {
         /// <returns>the wrapped text</returns>
         private string Wrap(string txt2wrap, int wp) {
             // Breaks the text into chunks of wp characters, each starting at a multiple of wp. wp
-            // must be positive. With 0, i % wp throws DivideByZeroException, which no handler in
-            // the callers catches. With a negative wp, Substring throws
-            // ArgumentOutOfRangeException, which the callers' ArgumentException handler catches.
+            // must be positive; the callers refuse 0 before the file is opened. With a negative
+            // wp, Substring throws ArgumentOutOfRangeException, which the callers'
+            // ArgumentException handler catches.
             // Text of wp characters or fewer comes back unchanged. Line breaks already in the text
             // count as ordinary characters.
             StringBuilder txtWrapped = new StringBuilder();

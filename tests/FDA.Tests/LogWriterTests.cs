@@ -59,7 +59,7 @@ namespace FDA.Tests
         }
 
         [Fact]
-        public void RefusesBlankNameAndMissingFolder()
+        public void RefusesBlankNameMissingFolderAndZeroWrap()
         {
             LogWriter blank = new LogWriter("");
             Assert.False(blank.LogMessage("lost"));
@@ -68,6 +68,11 @@ namespace FDA.Tests
             LogWriter missing = new LogWriter(Path.Combine(folder, "missing", "FDA.log"));
             Assert.False(missing.LogMessage("lost"));
             Assert.Equal("Directory Location Does not exist", missing.GetErrorMessage);
+
+            LogWriter log = new LogWriter(file);
+            Assert.False(log.LogMessage("lost", 0));
+            Assert.False(log.LogMessageContinue("lost", 0));
+            Assert.True(log.LogMessage("kept"));
         }
     }
 }
