@@ -194,7 +194,7 @@ namespace FDA
 			{
 				// Any open failure, including a missing file, is caught below and raises the fatal
 				// terminate event rather than just returning false.
-				binReader=new BinaryReader(new FileStream(filename,FileMode.Open),Encoding.Default);
+				binReader=new BinaryReader(new FileStream(filename,FileMode.Open,FileAccess.Read),Encoding.Default);
 
 				// The sum wraps to 0 when it passes 65535, not by modulo. For example 65500 plus
 				// 100 gives 0, not 64.
@@ -249,7 +249,7 @@ namespace FDA
 				// CheckTeledyne has found at least one of the two checksums valid: a corrupt QAR
 				// gives way to its QA2 copy.
 				string locatfile = driveInfo + (VerifyChecksum(driveInfo+"EOFLOCAT.QAR") ? "EOFLOCAT.QAR" : "EOFLOCAT.QA2");
-				BinaryReader binReader=new BinaryReader(new FileStream(locatfile,FileMode.Open),Encoding.Default);	//Create the reader instance
+				BinaryReader binReader=new BinaryReader(new FileStream(locatfile,FileMode.Open,FileAccess.Read),Encoding.Default);	//Create the reader instance
 				//for all 16 records of the marker information file
 				for(index=1;index<=16;index++)
 				{
@@ -295,7 +295,7 @@ namespace FDA
 
 			try
 			{
-				binReader=new BinaryReader(new FileStream(fileName,FileMode.Open),Encoding.Default);
+				binReader=new BinaryReader(new FileStream(fileName,FileMode.Open,FileAccess.Read),Encoding.Default);
 				length=binReader.BaseStream.Length;
 				// Scanning begins at record 3's begin marker, so GetBOFEOF must already have
 				// filled arrRecord.
@@ -412,7 +412,7 @@ namespace FDA
 				beginOffset=arrRecord[1].bofMarker;					//This marks the beginning of the valid data that is to be built
 				endOffset=arrRecord[1].eofMarker;
 
-				binReader=new BinaryReader(new FileStream(driveName+"RAW.DAT",FileMode.Open),Encoding.Default);
+				binReader=new BinaryReader(new FileStream(driveName+"RAW.DAT",FileMode.Open,FileAccess.Read),Encoding.Default);
 				binWriter=new BinaryWriter(new FileStream(workingDirectory+@"\RAW.DAT",FileMode.Create),Encoding.Default);
 
 		
