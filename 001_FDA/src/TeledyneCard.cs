@@ -287,8 +287,8 @@ namespace FDA
 			// object is not used; the static Regex calls below match case-sensitively.
 			Regex tailExpresion = new Regex(@"N\d{3}UP", RegexOptions.IgnoreCase);  	//create a regular expression
 
-			// The five leading spaces let the first Substring(25,5) succeed, since the buffer then
-			// holds 30 characters.
+			// The five leading spaces stand in for the five characters that each later read
+			// carries over.
 			buffer="     ";							//most important, preload the buffer with initial data
 
 			fileName=driveInfo+"MESSAGE.DAT";		//the filename is in the root of the disk
@@ -303,7 +303,7 @@ namespace FDA
 
 				//loop until Length of buffer is <0 or the control reaches end of file or when tailNumber becomes valid
 
-				while((binReader.BaseStream.Position+25<=length) && !rc)
+				while((binReader.BaseStream.Position<length) && !rc)
 				{
 					//keep adding data to the buffer
 
@@ -322,7 +322,7 @@ namespace FDA
 					// The last 5 characters are kept so a 6-character tail number split across two
 					// reads is still found. A 30-character buffer of 5 kept plus 25 new always
 					// contains any match.
-					string subBuffer = buffer.Substring(25,5);	//with every iteration shift the buffer by 30 bytes but leave 5 bytes at the end to create a overlap
+					string subBuffer = buffer.Substring(buffer.Length-5,5);	//with every iteration shift the buffer by 30 bytes but leave 5 bytes at the end to create a overlap
 					buffer=subBuffer;							//this is necessary since tail number may get lost on edges
 				
 				}
