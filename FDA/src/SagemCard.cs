@@ -118,7 +118,7 @@ namespace FDA
                 // Only an IOException whose message text is exactly this string counts as a
                 // write-protected card. Every other IO error goes down the non-fatal termination
                 // path.
-                if (ex.Message.ToString() == "The media is write protected.\r\n")
+                if (ex.Message == "The media is write protected.\r\n")
                 {
                     if (BadCard != null)
                     { BadCard(); }
@@ -162,7 +162,7 @@ namespace FDA
                     dirInfo.Delete(true);
                     i++;
                     if (SetResetStatus != null)
-                    { SetResetStatus(Convert.ToInt32((i * 100) / di.Length)); }
+                    { SetResetStatus((i * 100) / di.Length); }
                 }
                 res = true;
 
@@ -175,7 +175,7 @@ namespace FDA
             {
                 if (WriteLogError != null)
                 { WriteLogError(ex, "cardSagem.ProcessFiles"); }
-                if (ex.Message.ToString() == "The media is write protected.\r\n")
+                if (ex.Message == "The media is write protected.\r\n")
                 {
                     if (BadCard != null)
                     { BadCard(); }
@@ -271,10 +271,10 @@ namespace FDA
                     // Each file is copied into a subfolder named after the card directory, with
                     // its file name upper-cased. CopyTo does not overwrite, so a file that already
                     // exists under that name raises an IOException and triggers the cleanup below.
-                    FI.CopyTo(workingDirectory + @"\" + subDir + @"\" + (FI.Name.ToUpper()).ToString());
+                    FI.CopyTo(workingDirectory + @"\" + subDir + @"\" + FI.Name.ToUpper());
                     i += 1;
                     if (SetProcessStatus != null)
-                    { SetProcessStatus(Convert.ToInt32(i * 100 / drvSourceFiles.Length)); }
+                    { SetProcessStatus(i * 100 / drvSourceFiles.Length); }
                 }
                 res = true;
             }

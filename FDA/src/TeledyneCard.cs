@@ -200,7 +200,7 @@ namespace FDA
 				// 100 gives 0, not 64.
 				for(i=1;i<=480;i++)
 				{
-					calcChecksum=calcChecksum + Convert.ToInt32(binReader.ReadByte());	//read first 480 bytes and compute checksum
+					calcChecksum=calcChecksum + binReader.ReadByte();	//read first 480 bytes and compute checksum
 
 					//if the checksum reaches limit of 64k then insert a 0 value
 					if(calcChecksum>65535)
@@ -563,7 +563,7 @@ namespace FDA
 				//calculate new CheckSum
 				for(i=1;i<=480;i++)
 				{
-					checksum=checksum + Convert.ToInt32(locatReader.ReadByte());	//read first 480 bytes and compute checksum
+					checksum=checksum + locatReader.ReadByte();	//read first 480 bytes and compute checksum
 
 					//if the checksum reaches limit of 64k then insert a 0 value
 					if(checksum>65535)
@@ -620,7 +620,7 @@ namespace FDA
 
 				// A write-protected card is recognised only by this exact message text, and then
 				// raises BadCard instead of terminating.
-				if(ex.Message.ToString().Equals("The media is write protected.\r\n"))
+				if(ex.Message.Equals("The media is write protected.\r\n"))
 				{
 					if(BadCard != null) BadCard();	//raise the bad card event
 				}
@@ -723,7 +723,7 @@ namespace FDA
 				//calculate new CheckSum
 				for(i=1;i<=480;i++)
 				{
-					crcChecksum=crcChecksum + Convert.ToInt32(binReader.ReadByte());	//read first 480 bytes and compute checksum
+					crcChecksum=crcChecksum + binReader.ReadByte();	//read first 480 bytes and compute checksum
 
 					//if the checksum reaches limit of 64k then insert a 0 value
 					if(crcChecksum>65535)
@@ -778,7 +778,7 @@ namespace FDA
 				// Directory.Exists returns false.
 				if(Directory.Exists(workingDirectory))
 					Directory.Delete(workingDirectory,true);
-				if(ex.Message.ToString().Equals("The media is write protected.\r\n"))
+				if(ex.Message.Equals("The media is write protected.\r\n"))
 				{
 					if(BadCard != null) BadCard();	//raise the bad card event
 				}
