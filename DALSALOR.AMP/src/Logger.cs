@@ -316,10 +316,9 @@ namespace DALSALOR.AMP {
                     // if it is not deleted.
                     dataLog = File.AppendText(fileName);
                 }
-                DateTime now = System.DateTime.Now;
                 // This indent matches the width of the timestamp prefix, so the continuation text
                 // lines up under the previous message. No timestamp is written.
-                dataLog.Write("                            ", now);
+                dataLog.Write("                            ");
                 dataLog.WriteLine(Wrap(text, wp));
                 // Close the file
                 dataLog.Close();
@@ -395,8 +394,7 @@ namespace DALSALOR.AMP {
                     // if it is not deleted.
                     dataLog = File.AppendText(fileName);
                 }
-                DateTime now = System.DateTime.Now;
-                dataLog.Write("                            ", now);
+                dataLog.Write("                            ");
                 dataLog.WriteLine(text);
                 // Close the file
                 dataLog.Close();

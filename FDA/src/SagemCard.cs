@@ -244,10 +244,7 @@ namespace FDA
             bool res = false;
             try
             {
-                DirectoryInfo sourceDirectory;
                 FileInfo[] drvSourceFiles;
-                FileInfo currentFileInfo;
-                sourceDirectory = new DirectoryInfo(directoryName);
 
                 int i;
                 DateTime dte = DateTime.Now;
@@ -267,7 +264,6 @@ namespace FDA
                 drvSourceFiles = new DirectoryInfo(directoryName).GetFiles();
                 foreach (FileInfo FI in drvSourceFiles)
                 {
-                    currentFileInfo = FI;
                     // Each file is copied into a subfolder named after the card directory, with
                     // its file name upper-cased. CopyTo does not overwrite, so a file that already
                     // exists under that name raises an IOException and triggers the cleanup below.

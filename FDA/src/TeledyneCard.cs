@@ -283,9 +283,8 @@ namespace FDA
 			string fileName;
 			bool rc = false;
 						
-			// The tail number is taken from text of the form N, three digits, then UP. This Regex
-			// object is not used; the static Regex calls below match case-sensitively.
-			Regex tailExpresion = new Regex(@"N\d{3}UP", RegexOptions.IgnoreCase);  	//create a regular expression
+			// The tail number is taken from text of the form N, three digits, then UP, matched
+			// case-sensitively.
 
 			// The five leading spaces stand in for the five characters that each later read
 			// carries over.
@@ -322,8 +321,7 @@ namespace FDA
 					// The last 5 characters are kept so a 6-character tail number split across two
 					// reads is still found. A 30-character buffer of 5 kept plus 25 new always
 					// contains any match.
-					string subBuffer = buffer.Substring(buffer.Length-5,5);	//with every iteration shift the buffer by 30 bytes but leave 5 bytes at the end to create a overlap
-					buffer=subBuffer;							//this is necessary since tail number may get lost on edges
+					buffer=buffer.Substring(buffer.Length-5,5);	//with every iteration shift the buffer by 30 bytes but leave 5 bytes at the end to create a overlap
 				
 				}
 
@@ -765,8 +763,7 @@ namespace FDA
 					binReader.Close();		
 					if(SetResetStatus!=null) 
 					{
-						int perc = 80 + i;
-						SetResetStatus(perc);
+						SetResetStatus(80 + i);
 					}
 				}
 				
