@@ -633,8 +633,8 @@ namespace DALSALOR.AMP {
             // Text of wp characters or fewer comes back unchanged. Line breaks already in the text
             // count as ordinary characters.
             StringBuilder txtWrapped = new StringBuilder();
-            string mystring = "";
-            int indexST = 0, indexLS = 0, wrapCountbegin = 0;
+            string chunk = "";
+            int chunkStart = 0, lastSpace = 0, tailLength = 0;
 
             for (int i = 0; i < txt2wrap.Length; ++i) {
                 // Fixed chunks: with wp = 10 and "hello world foo bar", the chunk at i = 10 is
@@ -642,36 +642,36 @@ namespace DALSALOR.AMP {
                 // tail "worl". The loop ends and Substring(10) adds "d foo bar", so the second
                 // line reads "world foo bar" and is longer than wp.
                 if ((i % wp == 0) && (i != 0)) {
-                    mystring = txt2wrap.Substring(indexST, wp);
-                    indexLS = mystring.LastIndexOf(' ');
+                    chunk = txt2wrap.Substring(chunkStart, wp);
+                    lastSpace = chunk.LastIndexOf(' ');
                     // The chunk has no space, so it is cut at exactly wp characters, even in the
                     // middle of a word.
-                    if (indexLS < 0) {
-                        txtWrapped.Append(mystring);
+                    if (lastSpace < 0) {
+                        txtWrapped.Append(chunk);
                         txtWrapped.Append(Environment.NewLine);
                         // The same indent as a continuation line, so wrapped text lines up under
                         // the first line of the message.
                         txtWrapped.Append("                            ");
-                        indexST = i;
+                        chunkStart = i;
                         continue;
                     }
                     // The space itself is dropped. The part after it is carried to the start of
                     // the next line, and the next chunk is appended after it.
-                    txtWrapped.Append(mystring, 0, indexLS);
+                    txtWrapped.Append(chunk, 0, lastSpace);
                     txtWrapped.Append(Environment.NewLine);
                     txtWrapped.Append("                            ");
 
-                    // This is the number of characters after the last space, wp - 1 - indexLS. For
-                    // "hello worl" it is 10 - 1 - 5 = 4, giving "worl".
-                    wrapCountbegin = mystring.Length - 1 - indexLS;
-                    txtWrapped.Append(mystring, indexLS + 1, wrapCountbegin);
-                    indexST = i;
+                    // This is the number of characters after the last space, wp - 1 - lastSpace.
+                    // For "hello worl" it is 10 - 1 - 5 = 4, giving "worl".
+                    tailLength = chunk.Length - 1 - lastSpace;
+                    txtWrapped.Append(chunk, lastSpace + 1, tailLength);
+                    chunkStart = i;
                 }
             }
-            // indexST is always a multiple of wp here, so this adds whatever follows the last full
-            // chunk.
-            mystring = txt2wrap.Substring(indexST);
-            txtWrapped.Append(mystring);
+            // chunkStart is always a multiple of wp here, so this adds whatever follows the last
+            // full chunk.
+            chunk = txt2wrap.Substring(chunkStart);
+            txtWrapped.Append(chunk);
 
             return txtWrapped.ToString();
         } //end Wrap
