@@ -239,7 +239,7 @@ namespace FDA
             }
         }
 
-        private bool ProcessFiles(string directoryName, string tailNumber, string gateway, string num)
+        private bool ProcessFiles(string directoryName, string tailNumber, string gateway, string workstationNumber)
         {
             bool res = false;
             try
@@ -254,7 +254,7 @@ namespace FDA
                 // underscore, the time as HHmmss, then "_M_" followed by gateway and workstation
                 // number joined with no separator. Its resolution is one second, so two runs for
                 // the same tail within the same second share a folder.
-                workingDirectory = dataDir + @"\" + tailNumber + "_____" + string.Format("{0:yyyyMMdd}", dte) + "_" + string.Format("{0:HHmmss}", dte) + "_M_" + gateway + num;
+                workingDirectory = dataDir + @"\" + tailNumber + "_____" + string.Format("{0:yyyyMMdd}", dte) + "_" + string.Format("{0:HHmmss}", dte) + "_M_" + gateway + workstationNumber;
 
                 //Create a folder to dump all the content of the card into
                 Directory.CreateDirectory(workingDirectory);
@@ -262,12 +262,12 @@ namespace FDA
                 Directory.CreateDirectory(workingDirectory + @"\" + subDir);
 
                 drvSourceFiles = new DirectoryInfo(directoryName).GetFiles();
-                foreach (FileInfo FI in drvSourceFiles)
+                foreach (FileInfo file in drvSourceFiles)
                 {
                     // Each file is copied into a subfolder named after the card directory, with
                     // its file name upper-cased. CopyTo does not overwrite, so a file that already
                     // exists under that name raises an IOException and triggers the cleanup below.
-                    FI.CopyTo(workingDirectory + @"\" + subDir + @"\" + FI.Name.ToUpper());
+                    file.CopyTo(workingDirectory + @"\" + subDir + @"\" + file.Name.ToUpper());
                     i += 1;
                     if (SetProcessStatus != null)
                     { SetProcessStatus(i * 100 / drvSourceFiles.Length); }

@@ -32,7 +32,7 @@ namespace FDA
 		#endregion
 
 		#region Class Level Declarations
-		private bool emptyTeledyneFile;
+		private bool emptyTeledyneCard;
 		private string workingDirectory;
 		private string tailNumber;																				//store the TailNumber
 		private string dataDir;
@@ -62,7 +62,7 @@ namespace FDA
 		#region Properties
 		public bool EmptyTeledyneCard
 		{
-			get { return emptyTeledyneFile; }
+			get { return emptyTeledyneCard; }
 		}
 
 		public string WorkingDirectory
@@ -92,7 +92,7 @@ namespace FDA
 			DriveInfo di = new DriveInfo(Path.GetPathRoot(driveName));
 			if (SetStatusMessage != null) SetStatusMessage("Found a Teledyne Disk in drive: " + driveName);
 			if (WriteLog != null) WriteLog("Found Teledyne Disk " + di.VolumeLabel + " in drive: " + driveName);
-			// CheckTeledyne also sets emptyTeledyneFile, so it must run before the blank-card
+			// CheckTeledyne also sets emptyTeledyneCard, so it must run before the blank-card
 			// branch below reads that flag.
 			if (!CheckTeledyne(driveName))
 			{
@@ -105,7 +105,7 @@ namespace FDA
 				Utility.SendEmail("Teledyne Error", "A problem has been detected with a teledyne card in the " + gateway + " gateway on the " + workstationId + " workstation. The card is being returned to the FDA Support Office by User: " + user, email);
 				if (ErrorMessage!=null) ErrorMessage(rcMessage, rcCaption);
 			}
-			else if (emptyTeledyneFile)
+			else if (emptyTeledyneCard)
 			{
 				if (InfoMessage != null) InfoMessage("This Teledyne card appears to be blank and will now be reset", "Blank Card");
 				if (WriteLog != null) WriteLog("Resetting the PCMCIA card even through it appeared to be a valid blank card");
@@ -142,16 +142,16 @@ namespace FDA
 		* Check to determine the disk received from FPS *
 		* contains at-least the minimum recorded data   *
 		************************************************/
-		private bool CheckTeledyne(string driveInfo)
+		private bool CheckTeledyne(string driveName)
 		{
 			bool rc = false;  // assume bad disk
 			bool validDisk = true;  // this means that all the checks on the disk return valid, assume true
 			// Stays true when both checksums fail, but in that case ProcessCard takes the error
 			// branch first and never reads it.
-			this.emptyTeledyneFile = true;  // assume true
+			this.emptyTeledyneCard = true;  // assume true
 
 			//EOFLOCAT.QAR Check- It does not contain the sync word and is always 512 bytes long
-			if (!VerifyChecksum(driveInfo + "EOFLOCAT.QAR") && !VerifyChecksum(driveInfo + "EOFLOCAT.QA2"))
+			if (!VerifyChecksum(driveName + "EOFLOCAT.QAR") && !VerifyChecksum(driveName + "EOFLOCAT.QA2"))
 			{
 				if (ErrorMessage!=null) ErrorMessage("The CheckSum for the EOFLOCAT.QAR and QA2 files are both corrupt", "FDA CheckSum Error");
 				if (WriteLog != null) WriteLog("The CheckSum for the EOFLOCAT.QAR and QA2 files are both corrupt");
@@ -162,16 +162,16 @@ namespace FDA
 			{
 				rc = true;
 
-				GetBOFEOF(driveInfo);   //  read in EOFLOCAT.QAR and fill markerRecord struct array
+				GetBOFEOF(driveName);   //  read in EOFLOCAT.QAR and fill markerRecord struct array
 				// Equal begin and end markers for RAW.DAT mean no data was recorded since the last
 				// reset.
 				if (arrRecord[1].bofMarker == arrRecord[1].eofMarker)    //  mark RAW.DAT has no data
 				{
-					this.emptyTeledyneFile = true;
+					this.emptyTeledyneCard = true;
 				}
 				else
 				{
-					this.emptyTeledyneFile = false;
+					this.emptyTeledyneCard = false;
 				}
 			}
 
@@ -215,18 +215,18 @@ namespace FDA
 				// The stored value is little-endian: bytes 0x34 then 0x12 at 508 and 509 give
 				// "12"+"34", which is 0x1234. Each byte is padded to two hex digits so a low byte
 				// such as 0x05 still fills its place.
-				string T1 = binReader.ReadByte().ToString("X");	//Read the byte, convert it to decimal and then convert that to its hex-decimel equivalent 
-				if (T1.Length.Equals(1))
-					T1="0" + T1;	//if hex length==1 then pad 0 in front to make it 2 bytes
-				string T2 = binReader.ReadByte().ToString("X");
-				if (T2.Length.Equals(1))
-					T2="0" + T2;
+				string lowByteHex = binReader.ReadByte().ToString("X");	//Read the byte, convert it to decimal and then convert that to its hex-decimel equivalent 
+				if (lowByteHex.Length.Equals(1))
+					lowByteHex="0" + lowByteHex;	//if hex length==1 then pad 0 in front to make it 2 bytes
+				string highByteHex = binReader.ReadByte().ToString("X");
+				if (highByteHex.Length.Equals(1))
+					highByteHex="0" + highByteHex;
 				// The total plus one must match this stored value exactly.
-				int FileCheckSum=int.Parse(T2+T1,System.Globalization.NumberStyles.HexNumber);
+				int fileChecksum=int.Parse(highByteHex+lowByteHex,System.Globalization.NumberStyles.HexNumber);
 				
 				binReader.Close();	//close it down;
 
-				if(calcChecksum==FileCheckSum)	//the computed checksum must be equal to file checksum then only then the file is considered as valid
+				if(calcChecksum==fileChecksum)	//the computed checksum must be equal to file checksum then only then the file is considered as valid
 					rc = true;			
 			}
 			catch(Exception ex)
@@ -241,14 +241,14 @@ namespace FDA
 		/**************************************
 		* Get begin/end offsets for RAW.DAT   *
 		**************************************/
-		private void GetBOFEOF(string driveInfo)
+		private void GetBOFEOF(string driveName)
 		{
 			try
 			{
 				int index;
 				// CheckTeledyne has found at least one of the two checksums valid: a corrupt QAR
 				// gives way to its QA2 copy.
-				string locatfile = driveInfo + (VerifyChecksum(driveInfo+"EOFLOCAT.QAR") ? "EOFLOCAT.QAR" : "EOFLOCAT.QA2");
+				string locatfile = driveName + (VerifyChecksum(driveName+"EOFLOCAT.QAR") ? "EOFLOCAT.QAR" : "EOFLOCAT.QA2");
 				BinaryReader binReader=new BinaryReader(new FileStream(locatfile,FileMode.Open,FileAccess.Read),Encoding.Default);	//Create the reader instance
 				//for all 16 records of the marker information file
 				for(index=1;index<=16;index++)
@@ -275,7 +275,7 @@ namespace FDA
 		* valid: Can be found at marker record=4. Data has     *
 		* 4 COMM channels with 30 bytes for each COMM channel  *
 		********************************************************/
-		private bool TeledyneTail(string driveInfo)
+		private bool TeledyneTail(string driveName)
 		{
 			string buffer;
 			long length;
@@ -290,7 +290,7 @@ namespace FDA
 			// carries over.
 			buffer="     ";							//most important, preload the buffer with initial data
 
-			fileName=driveInfo+"MESSAGE.DAT";		//the filename is in the root of the disk
+			fileName=driveName+"MESSAGE.DAT";		//the filename is in the root of the disk
 
 			try
 			{
@@ -343,12 +343,12 @@ namespace FDA
 		* Copy Raw data from one disk to another and then  *
 		* compute the checksum and update the file         *
 		***************************************************/
-		private bool ProcessFiles(string driveName, string gateway, string num)
+		private bool ProcessFiles(string driveName, string gateway, string workstationNumber)
 		{
 			bool rc = false;  // assume bad condition exists
 			int i;	//count parameter
 			DateTime currDateTime;				//current date time
-			DirectoryInfo driveInfo;			//directory in the CF card (e.g. I:\)				
+			DirectoryInfo cardDirectory;			//directory in the CF card (e.g. I:\)				
 			BinaryReader binReader=null; 		//file containing RAW.DAT
 			BinaryWriter binWriter=null;		//file containing RAW.DAT of card   
 			BinaryWriter locatWriter=null;		//to change the EOFLOCAT.QAR (main)
@@ -363,21 +363,21 @@ namespace FDA
 
 			try
 			{
-				//Initialize driveInfo with the drive information
-				driveInfo=new DirectoryInfo(driveName);
+				//Initialize cardDirectory with the card's folder
+				cardDirectory=new DirectoryInfo(driveName);
 
 				//Get the current and Set the working directory 
 				currDateTime=DateTime.Now;		//capture current time and date
 
 				//working directory
-				this.workingDirectory = dataDir + @"\" + tailNumber + @"_____" + String.Format("{0:yyyyMMdd}", currDateTime) + @"_" + String.Format("{0:HHmmss}", currDateTime) + @"_M_" + gateway + num;
+				this.workingDirectory = dataDir + @"\" + tailNumber + @"_____" + String.Format("{0:yyyyMMdd}", currDateTime) + @"_" + String.Format("{0:HHmmss}", currDateTime) + @"_M_" + gateway + workstationNumber;
 				
 				Directory.CreateDirectory(this.workingDirectory);						//Create new directory
 
 				//Copy all files except RAW.DAT from CF MCIA card to new working  dir
 				iProgressBar = 0;
 
-				foreach(FileInfo file in driveInfo.GetFiles())
+				foreach(FileInfo file in cardDirectory.GetFiles())
 				{
 					if(file.Name!="RAW.DAT")
 					{
@@ -666,7 +666,7 @@ namespace FDA
 		 ********************************************/
 		public bool ResetCard(string driveName)
 		{
-			int crcChecksum=0;
+			int checksum=0;
 			bool rc=false;
 			int i;
 
@@ -721,17 +721,17 @@ namespace FDA
 				//calculate new CheckSum
 				for(i=1;i<=480;i++)
 				{
-					crcChecksum=crcChecksum + binReader.ReadByte();	//read first 480 bytes and compute checksum
+					checksum=checksum + binReader.ReadByte();	//read first 480 bytes and compute checksum
 
 					//if the checksum reaches limit of 64k then insert a 0 value
-					if(crcChecksum>65535)
-						crcChecksum=0;
+					if(checksum>65535)
+						checksum=0;
 				}
 	
-				crcChecksum++;			//insert valid checksum
+				checksum++;			//insert valid checksum
 
 				binReader.Close();
-				arrRecord[16].eofMarker=crcChecksum;
+				arrRecord[16].eofMarker=checksum;
 				if(SetResetStatus!=null) SetResetStatus(75);
 				//write the checksum back to the file
 				binWriter=new BinaryWriter(new FileStream(locatfile,FileMode.Open),Encoding.Default);
