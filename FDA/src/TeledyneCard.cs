@@ -151,7 +151,8 @@ namespace FDA
 			this.emptyTeledyneCard = true;  // assume true
 
 			//EOFLOCAT.QAR Check- It does not contain the sync word and is always 512 bytes long
-			if (!VerifyChecksum(driveName + "EOFLOCAT.QAR") && !VerifyChecksum(driveName + "EOFLOCAT.QA2"))
+			bool qarValid = VerifyChecksum(driveName + "EOFLOCAT.QAR");
+			if (!qarValid && !VerifyChecksum(driveName + "EOFLOCAT.QA2"))
 			{
 				if (ErrorMessage!=null) ErrorMessage("The CheckSum for the EOFLOCAT.QAR and QA2 files are both corrupt", "FDA CheckSum Error");
 				if (WriteLog != null) WriteLog("The CheckSum for the EOFLOCAT.QAR and QA2 files are both corrupt");
@@ -162,7 +163,8 @@ namespace FDA
 			{
 				rc = true;
 
-				GetBOFEOF(driveName);   //  read in EOFLOCAT.QAR and fill markerRecord struct array
+				// A corrupt QAR gives way to its QA2 copy.
+				GetBOFEOF(driveName + (qarValid ? "EOFLOCAT.QAR" : "EOFLOCAT.QA2"));   //  read in EOFLOCAT.QAR and fill markerRecord struct array
 				// Equal begin and end markers for RAW.DAT mean no data was recorded since the last
 				// reset.
 				if (arrRecord[1].bofMarker == arrRecord[1].eofMarker)    //  mark RAW.DAT has no data
@@ -241,14 +243,11 @@ namespace FDA
 		/**************************************
 		* Get begin/end offsets for RAW.DAT   *
 		**************************************/
-		private void GetBOFEOF(string driveName)
+		private void GetBOFEOF(string locatfile)
 		{
 			try
 			{
 				int index;
-				// CheckTeledyne has found at least one of the two checksums valid: a corrupt QAR
-				// gives way to its QA2 copy.
-				string locatfile = driveName + (VerifyChecksum(driveName+"EOFLOCAT.QAR") ? "EOFLOCAT.QAR" : "EOFLOCAT.QA2");
 				BinaryReader binReader=new BinaryReader(new FileStream(locatfile,FileMode.Open,FileAccess.Read),Encoding.Default);	//Create the reader instance
 				//for all 16 records of the marker information file
 				for(index=1;index<=16;index++)
